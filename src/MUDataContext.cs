@@ -47,8 +47,8 @@ namespace EVVEVAN.Common.LinqToMU
             ProgramCards = new MUQueryable<ProgramCard>(new MUQueryProvider(_client) { EnableSearchMutation = true, Sites = Sites }, false);
             Bundles = new MUQueryable<Bundle>(new MUQueryProvider(_client) { EnableSearchMutation = true }, false);
 
-            ProgramCardsWithoutTotalSize = new MUQueryable<ProgramCard>(new MUQueryProvider(_client) { EnableSearchMutation = true, Sites = Sites }, true);
-            BundlesWithoutTotalSize = new MUQueryable<Bundle>(new MUQueryProvider(_client) { EnableSearchMutation = true }, true);
+            ProgramCardsWithoutTotalSize = new MUQueryable<ProgramCard>(new MUQueryProvider(_client) { EnableSearchMutation = true, Sites = Sites, SkipTotalSize = true }, true);
+            BundlesWithoutTotalSize = new MUQueryable<Bundle>(new MUQueryProvider(_client) { EnableSearchMutation = true, SkipTotalSize = true }, true);
 
             // This view and its twin without total size leave search mutation off, so search
             // queries are never prefixed with "search/".
@@ -56,9 +56,9 @@ namespace EVVEVAN.Common.LinqToMU
             BundlesWithLastPrimaryBroadcastWithPublicAsset = new MUQueryable<BundleWithProgramCard>(new MUQueryProvider(_client, "view/bundles-with-last-primary-broadcast-with-public-asset") { EnableSearchMutation = true }, false);
             BundlesWithPublicAsset = new MUQueryable<BundleWithProgramCard>(new MUQueryProvider(_client, "view/bundles-with-public-asset") { EnableSearchMutation = true }, false);
             
-            BundlesWithLastBroadcastAndWithoutTotalSize = new MUQueryable<BundleWithProgramCard>(new MUQueryProvider(_client,"view/bundles-with-last-broadcast"), true);
+            BundlesWithLastBroadcastAndWithoutTotalSize = new MUQueryable<BundleWithProgramCard>(new MUQueryProvider(_client,"view/bundles-with-last-broadcast") { SkipTotalSize = true }, true);
             
-            BundlesWithPublicAssetAndWithoutTotalSize = new MUQueryable<BundleWithProgramCard>(new MUQueryProvider(_client,"view/bundles-with-public-asset"){EnableSearchMutation = true} , true);
+            BundlesWithPublicAssetAndWithoutTotalSize = new MUQueryable<BundleWithProgramCard>(new MUQueryProvider(_client,"view/bundles-with-public-asset"){EnableSearchMutation = true, SkipTotalSize = true} , true);
             
             
         }

@@ -32,8 +32,6 @@ namespace EVVEVAN.Common.LinqToMU
 
 		public int GetTotalResults()
 		{
-			// SkipTotalSize is never set by the data context, so this check depends on callers
-			// setting it.
 			if (SkipTotalSize) throw new Exception("Total Size not requested in query");
 			return _totalResults;
 		}
@@ -107,9 +105,9 @@ namespace EVVEVAN.Common.LinqToMU
 
 			if (Sites != null && Sites.Any())
 			{
-				// A site list like a and b becomes "Site=$in('a','b')", joined with "?" or "&"
-				// depending on whether the query was empty.
-				url += (string.IsNullOrEmpty(query) ? "?Site=$in(" : "&Site=$in(") + string.Join(",", Sites.Select(s => "'" + s + "'")) + ")";
+				// A site list like a and b becomes "Site=$in('a','b')", joined with "&" unless the
+				// query was empty.
+				url += (string.IsNullOrEmpty(query) ? "Site=$in(" : "&Site=$in(") + string.Join(",", Sites.Select(s => "'" + s + "'")) + ")";
 			}
 
 			return url;
@@ -131,6 +129,7 @@ namespace EVVEVAN.Common.LinqToMU
 		{
 			// Only the server part of the expression is translated, matching the URL that Execute
 			// would request.
+			expression = new SelectManyRemover().Process(expression);
 			var splitter = new MUQuerySplitter();
 			var splitResult = splitter.Split(expression);
 			return _getUrl(splitResult.Expression);

@@ -99,6 +99,13 @@ namespace EVVEVAN.Common.LinqToMU.Tests
         }
 
         [Fact]
+        public void SelectManyIsFlattenedIntoADottedPath()
+        {
+            var query = from pc in _ctx.ProgramCards from b in pc.Broadcasts where b.Channel == "DR1" select pc;
+            Assert.Equal("programcard?Broadcasts.Channel='DR1'", Url(query));
+        }
+
+        [Fact]
         public void NullValuesAndUnsupportedMethodsThrow()
         {
             Assert.Throws<InvalidOperationException>(() => Url(_ctx.ProgramCards.Where(pc => pc.Title == null)));
