@@ -174,7 +174,8 @@ namespace MUService
             var schedules = Docs(data, "schedule")
                 .Where(s => Text(s["Channel"]) == source && Time(s["BroadcastDate"]).Date == day)
                 .Take(1).Select(s => s.DeepClone()).ToList();
-            foreach (var schedule in merge ? schedules : new List<JsonNode>())
+            if (!merge) return schedules;
+            foreach (var schedule in schedules)
             {
                 // Broadcasts that share a TransmissionOid become the first of them, ending as the last one does.
                 var merged = new List<JsonNode>();
