@@ -106,6 +106,7 @@ namespace MUService
             var cards = Docs(data, "programcard");
             var views = Docs(data, "programviews").Select(v => new { Slug = Text(v["Slug"]), Time = Time(v["Time"]) }).ToList();
             Func<string, JsonNode> card = slug => cards.FirstOrDefault(c => Text(c["Slug"]) == slug);
+            Func<string, int, JsonNode> viewed = (slug, count) => new JsonObject { ["TotalViews"] = count, ["ProgramCard"] = card(slug)?.DeepClone() };
             Func<JsonNode, bool> hasPublicAsset = c => Reach(c, "Assets").OfType<JsonObject>().Any(a => Time(a["StartPublish"]) <= DateTime.UtcNow && DateTime.UtcNow < Time(a["EndPublish"]));
             List<JsonNode> result;
 
@@ -135,12 +136,12 @@ namespace MUService
                     var to = from + TimeSpan.Parse(args["span"], CultureInfo.InvariantCulture);
                     result = views.Where(v => v.Time >= from && v.Time <= to).GroupBy(v => v.Slug).OrderByDescending(g => g.Count())
                         .Take(int.Parse(args["count"]))
-                        .Select(g => (JsonNode)new JsonObject { ["TotalViews"] = g.Count(), ["ProgramCard"] = card(g.Key)?.DeepClone() }).ToList();
+                        .Select(g => viewed(g.Key, g.Count())).ToList();
                     break;
                 case "programviews/recentviews":
                     result = views.GroupBy(v => v.Slug).OrderByDescending(g => g.Max(v => v.Time))
                         .Take(int.Parse(args["count"]))
-                        .Select(g => (JsonNode)new JsonObject { ["TotalViews"] = g.Count(), ["ProgramCard"] = card(g.Key)?.DeepClone() }).ToList();
+                        .Select(g => viewed(g.Key, g.Count())).ToList();
                     break;
                 default:
                     if (path.StartsWith("configuration/"))
