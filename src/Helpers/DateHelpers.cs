@@ -40,7 +40,7 @@ namespace EVVEVAN.Common.LinqToMU.Helpers {
                         if (val is DateTime && item.CanWrite) {
                             // is DateTime then need to go on parent
                             item.SetValue(o, ((DateTime)val).ToLocalTime(), null);
-                        } else {
+                        } else if (!(val is DateTime)) {
                             // Cycles in the graph are not tracked, so an object that refers back
                             // to an ancestor recurses without end.
                             LocalizeDateTimesInObject(item.GetValue(o, null));

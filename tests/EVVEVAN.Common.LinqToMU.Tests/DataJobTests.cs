@@ -93,6 +93,7 @@ namespace EVVEVAN.Common.LinqToMU.Tests
         public void Configuration()
         {
             Assert.Equal("hello", _ctx.Config<string>("greeting"));
+            Assert.Equal(Utc(5, 10), _ctx.Config<DateTime>("launch").ToUniversalTime());
         }
 
         [Fact]

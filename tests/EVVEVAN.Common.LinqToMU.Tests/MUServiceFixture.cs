@@ -57,7 +57,7 @@ namespace EVVEVAN.Common.LinqToMU.Tests
                   { "Title": "Weather", "TransmissionOid": 8, "StartTime": "2024-03-05T10:30:00Z", "EndTime": "2024-03-05T10:35:00Z", "AnnouncedEndTime": "2024-03-05T10:35:00Z" },
                   { "Title": "News", "TransmissionOid": 7, "StartTime": "2024-03-05T10:35:00Z", "EndTime": "2024-03-05T11:00:00Z", "AnnouncedEndTime": "2024-03-05T11:00:00Z" } ] }
               ],
-              "configuration": { "greeting": "hello" },
+              "configuration": { "greeting": "hello", "launch": "2024-03-05T10:00:00Z" },
               "programviews": [
                 { "Slug": "news-1", "Time": "{{hoursAgo(1)}}" }, { "Slug": "news-1", "Time": "{{hoursAgo(2)}}" }, { "Slug": "news-1", "Time": "{{hoursAgo(3)}}" },
                 { "Slug": "news-2", "Time": "{{hoursAgo(0.5)}}" },
