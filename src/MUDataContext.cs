@@ -140,8 +140,7 @@ namespace EVVEVAN.Common.LinqToMU
 
             if(!string.IsNullOrEmpty(channel))
             {
-                // The channel value is appended as given, without URL encoding.
-                requestUrl += "&channel=" + channel;
+                requestUrl += "&channel=" + Uri.EscapeDataString(channel);
             }
 
             if(channelType != null)

@@ -107,7 +107,7 @@ namespace EVVEVAN.Common.LinqToMU
 			{
 				// A site list like a and b becomes "Site=$in('a','b')", joined with "&" unless the
 				// query was empty.
-				url += (string.IsNullOrEmpty(query) ? "Site=$in(" : "&Site=$in(") + string.Join(",", Sites.Select(s => "'" + s + "'")) + ")";
+				url += (string.IsNullOrEmpty(query) ? "Site=$in(" : "&Site=$in(") + string.Join(",", Sites.Select(s => "'" + Uri.EscapeDataString(s) + "'")) + ")";
 			}
 
 			return url;

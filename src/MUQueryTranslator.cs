@@ -491,7 +491,7 @@ namespace EVVEVAN.Common.LinqToMU
 
                 if (typeof(string).IsAssignableFrom(t))
                 {
-                    return "'" + o + "'";
+                    return "'" + Uri.EscapeDataString((string)o) + "'";
                 }
                 else if (t.IsEnum)
                 {

@@ -23,6 +23,7 @@ namespace EVVEVAN.Common.LinqToMU.Tests
             Assert.Equal("programcard?Title='x'", Url(_ctx.ProgramCards.Where(pc => pc.Title == "x")));
             Assert.Equal("programcard?Version=$gt(5)", Url(_ctx.ProgramCards.Where(pc => 5 < pc.Version)));
             Assert.Equal("programcard?Version=$ne(2)&Version=$lte(3)", Url(_ctx.ProgramCards.Where(pc => pc.Version != 2 && pc.Version <= 3)));
+            Assert.Equal("programcard?Title='a%26b%3D%27c%27'", Url(_ctx.ProgramCards.Where(pc => pc.Title == "a&b='c'")));
         }
 
         [Fact]
@@ -54,8 +55,8 @@ namespace EVVEVAN.Common.LinqToMU.Tests
             var array = new[] { "c" };
             Assert.Equal("programcard?Slug=$in('a','b')", Url(_ctx.ProgramCards.Where(pc => list.Contains(pc.Slug))));
             Assert.Equal("programcard?Slug=$nin('c')", Url(_ctx.ProgramCards.Where(pc => !array.Contains(pc.Slug))));
-            Assert.Equal("programcard?Title=$lt(' ')", Url(_ctx.ProgramCards.Where(pc => string.IsNullOrEmpty(pc.Title))));
-            Assert.Equal("programcard?Title=$gte(' ')", Url(_ctx.ProgramCards.Where(pc => !string.IsNullOrEmpty(pc.Title))));
+            Assert.Equal("programcard?Title=$lt('%20')", Url(_ctx.ProgramCards.Where(pc => string.IsNullOrEmpty(pc.Title))));
+            Assert.Equal("programcard?Title=$gte('%20')", Url(_ctx.ProgramCards.Where(pc => !string.IsNullOrEmpty(pc.Title))));
         }
 
         [Fact]
