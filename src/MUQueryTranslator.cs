@@ -194,17 +194,17 @@ namespace EVVEVAN.Common.LinqToMU
 
         protected override Expression VisitMember(MemberExpression node)
         {
-            // A bare bool member such as x.Flag becomes "Flag == true", or "Flag == false" under
-            // Not.
-            return VisitBinary(Expression.MakeBinary(ExpressionType.Equal, node, Expression.Constant(!_invert_because_of_not_operator)));
+            // A bare bool member such as x.Flag becomes "Flag == true". Under Not it is built as
+            // "Flag != false", which VisitBinary negates to "Flag == false".
+            return VisitBinary(Expression.MakeBinary(_invert_because_of_not_operator ? ExpressionType.NotEqual : ExpressionType.Equal, node, Expression.Constant(!_invert_because_of_not_operator)));
         }
 
         protected override Expression VisitBinary(BinaryExpression node)
         {
             // AndAlso only recurses into both sides. Its parts become separate '&'-joined
             // conditions. OrElse is not handled here and falls through to the unsupported operator
-            // error.
-            if (node.NodeType == ExpressionType.AndAlso)
+            // error; so is AndAlso under Not, which is a disjunction.
+            if (node.NodeType == ExpressionType.AndAlso && !_invert_because_of_not_operator)
             {
                 return base.VisitBinary(node);
             }
@@ -266,10 +266,13 @@ namespace EVVEVAN.Common.LinqToMU
                 throw new NotSupportedException("Unsupported expression for " + prop.Name + ": " + val, ex);
             }
             
-            // The switch uses the original NodeType to choose the branch, but AddComparerNode
-            // receives the possibly mirrored type, so a swapped comparison keeps its mirrored
-            // direction.
-            switch (node.NodeType)
+            // Under Not the comparison is negated, so "!(A > 5)" gives "A <= 5" and "!(A == 5)"
+            // gives "A != 5". The switch uses this possibly mirrored and negated type.
+            if (_invert_because_of_not_operator)
+            {
+                type = NegateExpressionType(type);
+            }
+            switch (type)
             {
                 case ExpressionType.GreaterThan:
                 case ExpressionType.GreaterThanOrEqual:
@@ -398,6 +401,30 @@ namespace EVVEVAN.Common.LinqToMU
                     return ExpressionType.GreaterThanOrEqual;
                 case ExpressionType.LessThan:
                     return ExpressionType.GreaterThan;
+                default:
+                    return t;
+            }
+        }
+
+        /// <summary>
+        /// Returns the comparison that holds exactly when t does not, such as <= for >.
+        /// </summary>
+        private static ExpressionType NegateExpressionType(ExpressionType t)
+        {
+            switch (t)
+            {
+                case ExpressionType.GreaterThan:
+                    return ExpressionType.LessThanOrEqual;
+                case ExpressionType.GreaterThanOrEqual:
+                    return ExpressionType.LessThan;
+                case ExpressionType.LessThanOrEqual:
+                    return ExpressionType.GreaterThan;
+                case ExpressionType.LessThan:
+                    return ExpressionType.GreaterThanOrEqual;
+                case ExpressionType.Equal:
+                    return ExpressionType.NotEqual;
+                case ExpressionType.NotEqual:
+                    return ExpressionType.Equal;
                 default:
                     return t;
             }

@@ -24,6 +24,7 @@ namespace EVVEVAN.Common.LinqToMU.Tests
             Assert.Equal("programcard?Version=$gt(5)", Url(_ctx.ProgramCards.Where(pc => 5 < pc.Version)));
             Assert.Equal("programcard?Version=$ne(2)&Version=$lte(3)", Url(_ctx.ProgramCards.Where(pc => pc.Version != 2 && pc.Version <= 3)));
             Assert.Equal("programcard?Title='a%26b%3D%27c%27'", Url(_ctx.ProgramCards.Where(pc => pc.Title == "a&b='c'")));
+            Assert.Equal("programcard?Version=$lte(5)&Title=$ne('x')", Url(_ctx.ProgramCards.Where(pc => !(pc.Version > 5) && !(pc.Title == "x"))));
         }
 
         [Fact]
@@ -111,6 +112,7 @@ namespace EVVEVAN.Common.LinqToMU.Tests
         {
             Assert.Throws<InvalidOperationException>(() => Url(_ctx.ProgramCards.Where(pc => pc.Title == null)));
             Assert.Throws<NotSupportedException>(() => _ctx.ProgramCards.Count());
+            Assert.Throws<NotSupportedException>(() => Url(_ctx.ProgramCards.Where(pc => !(pc.Version > 1 && pc.Title == "x"))));
         }
     }
 }
