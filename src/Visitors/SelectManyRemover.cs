@@ -16,6 +16,7 @@ namespace EVVEVAN.Common.LinqToMU.Visitors
     {
         private Dictionary<Type, TypeMapItem> _typeMap;
         private Stack<List<ParameterExpression>> _parameterStack;
+        private Dictionary<ParameterExpression, ParameterExpression> _parameters;
 
         private static readonly MethodInfo GenricFieldMethod =
             typeof (MUBaseModelQueryExtensions).GetMethod("_Field").GetGenericMethodDefinition();
@@ -28,6 +29,7 @@ namespace EVVEVAN.Common.LinqToMU.Visitors
         {
             _typeMap = new Dictionary<Type, TypeMapItem>();
             _parameterStack = new Stack<List<ParameterExpression>>();
+            _parameters = new Dictionary<ParameterExpression, ParameterExpression>();
             var processed = Visit(expression);
             return processed;
         }
@@ -89,8 +91,13 @@ namespace EVVEVAN.Common.LinqToMU.Visitors
         
         protected override Expression VisitParameter(ParameterExpression node)
         {
-            // Each visit builds a new parameter; the name comes only from the type's hash code.
-            return _typeMap.ContainsKey(node.Type) ? Expression.Parameter(_typeMap[node.Type].Type, "_" + node.Type.GetHashCode()) : node;
+            // Each mapped parameter gets one new parameter, so a lambda body that uses it directly
+            // refers to the one its lambda declares; the name comes only from the type's hash code.
+            if (!_typeMap.ContainsKey(node.Type))
+                return node;
+            if (!_parameters.ContainsKey(node))
+                _parameters[node] = Expression.Parameter(_typeMap[node.Type].Type, "_" + node.Type.GetHashCode());
+            return _parameters[node];
         }
 
         protected override Expression VisitLambda<T>(Expression<T> node)

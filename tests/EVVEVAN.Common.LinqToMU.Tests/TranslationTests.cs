@@ -105,6 +105,8 @@ namespace EVVEVAN.Common.LinqToMU.Tests
         {
             var query = from pc in _ctx.ProgramCards from b in pc.Broadcasts where b.Channel == "DR1" select pc;
             Assert.Equal("programcard?Broadcasts.Channel='DR1'", Url(query));
+            var pairs = _ctx.ProgramCards.SelectMany(pc => pc.Broadcasts, (pc, b) => new { pc, b }).Where(x => x.b.Channel == "DR1");
+            Assert.Equal("programcard?Broadcasts.Channel='DR1'", Url(pairs.Select(x => x)));
         }
 
         [Fact]
