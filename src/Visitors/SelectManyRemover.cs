@@ -69,7 +69,7 @@ namespace EVVEVAN.Common.LinqToMU.Visitors
 
             return node.Object == null
                        ? Expression.Call(method, arguments)
-                       : Expression.Call(node.Object, method, arguments);
+                       : Expression.Call(Visit(node.Object), method, arguments);
         }
 
         protected override Expression VisitMember(MemberExpression node)

@@ -65,6 +65,8 @@ namespace EVVEVAN.Common.LinqToMU.Tests
 
             var onDr1 = from pc in _ctx.ProgramCards from b in pc.Broadcasts where b.Channel == "DR1" select pc;
             Assert.Equal(new[] { "news-1", "news-3" }, onDr1.ToList().Select(pc => pc.Slug));
+            Assert.Equal(new[] { "NEWS 1", "NEWS 3" },
+                (from pc in _ctx.ProgramCards from b in pc.Broadcasts where b.Channel == "DR1" select pc.Title.ToUpper()).ToList());
         }
 
         [Fact]
