@@ -59,7 +59,7 @@ namespace EVVEVAN.Common.LinqToMU.Visitors
 
             // Generic type arguments that were mapped are swapped for their target types so the
             // rebuilt call matches the new parameter types.
-            if (method.ReturnType.IsGenericType)
+            if (method.IsGenericMethod && method.ReturnType.IsGenericType)
             {
                 var genricTypes = node.Method.GetGenericArguments();
                 var baseMethod = node.Method.GetGenericMethodDefinition();
