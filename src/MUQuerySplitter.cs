@@ -16,8 +16,8 @@ namespace EVVEVAN.Common.LinqToMU {
         List<Delegate> _delegates;
 
         /// <summary>
-        /// Delegates are collected outermost first, since the visitor meets the outer call before
-        /// its source.
+        /// The visitor meets the outer call before its source, so each delegate is put before those
+        /// of the calls around it, and the delegates run innermost first.
         /// </summary>
         public Result Split(Expression expr) {
             _delegates = new List<Delegate> ();
@@ -35,13 +35,13 @@ namespace EVVEVAN.Common.LinqToMU {
                 if (node.Method.Name == "First") {
                     MakeDelegate(node);
 
-                    return node.Arguments.Count > 1 ? MakeWhereNode(node) : node.Arguments[0];
+                    return node.Arguments.Count > 1 ? MakeWhereNode(node) : Visit(node.Arguments[0]);
                 }
 
                 if (node.Method.Name == "FirstOrDefault") {
                     MakeDelegate(node);
 
-                    return node.Arguments.Count > 1 ? MakeWhereNode(node) : node.Arguments[0];
+                    return node.Arguments.Count > 1 ? MakeWhereNode(node) : Visit(node.Arguments[0]);
                 }
 
                 // The projection runs locally, so the service returns whole model objects.
@@ -51,9 +51,11 @@ namespace EVVEVAN.Common.LinqToMU {
                     return node.Arguments[0];
                 }
 
-                // Take and Skip stay in the service query, and their source is still visited.
+                // Take and Skip stay in the service query. Their source is still visited, and they
+                // are rebuilt for the element type of what is left of it.
                 if (node.Method.Name == "Take" || node.Method.Name == "Skip") {
-                    return base.VisitMethodCall(node);
+                    var source = Visit(node.Arguments[0]);
+                    return Expression.Call(node.Method.GetGenericMethodDefinition().MakeGenericMethod(TypeHelpers.GetElementType(source.Type)), source, node.Arguments[1]);
                 }
             }
 
@@ -92,7 +94,7 @@ namespace EVVEVAN.Common.LinqToMU {
                                                                                                        arg).Operand
                                                                                                     : arg)).ToList();
             var lambdaResult = Expression.Lambda(Expression.Call(method, all), param);
-            _delegates.Add(lambdaResult.Compile());
+            _delegates.Insert(0, lambdaResult.Compile());
         }
 
         // Converts return type of IQueryable

@@ -62,6 +62,8 @@ namespace EVVEVAN.Common.LinqToMU.Tests
             Assert.Equal("News 2", _ctx.ProgramCards.First(pc => pc.Slug == "news-2").Title);
             Assert.Null(_ctx.ProgramCards.Where(pc => pc.Slug == "none").FirstOrDefault());
             Assert.Equal(new[] { "Radio 1" }, _ctx.ProgramCards.Where(pc => pc.Site == "p1.dk").Select(pc => pc.Title).ToList());
+            Assert.Equal("Radio 1", _ctx.ProgramCards.Where(pc => pc.Site == "p1.dk").Select(pc => pc.Title).First());
+            Assert.Equal(new[] { "News 1" }, _ctx.ProgramCards.Where(pc => pc.Site == "dr.dk").Select(pc => pc.Title).Take(1).ToList());
 
             var onDr1 = from pc in _ctx.ProgramCards from b in pc.Broadcasts where b.Channel == "DR1" select pc;
             Assert.Equal(new[] { "news-1", "news-3" }, onDr1.ToList().Select(pc => pc.Slug));
