@@ -124,11 +124,11 @@ namespace EVVEVAN.Common.LinqToMU
                         values = ((System.Collections.IEnumerable)Expression.Lambda(node.Arguments[0]).Compile().DynamicInvoke()).OfType<object>().ToArray();
                     }
 
-                    if (values.Length > 0)
+                    if (values.Length > 0 || !_invert_because_of_not_operator)
                     {
                         // This is inserted at the front, not appended, so the In/NotIn part comes
                         // before the comparison parts in the query string. An empty collection
-                        // adds nothing, which leaves the filter out instead of matching no rows.
+                        // gives "$in()", which matches no rows; under Not it adds nothing.
                         _list.Insert(0, new MUExpression((_invert_because_of_not_operator) ? MUOperator.NotIn : MUOperator.In, prop.Name, values));
                     }
 

@@ -239,7 +239,7 @@ namespace MUService
                         op = part.Value.Substring(0, open);
                         argsText = part.Value.Substring(open + 1, part.Value.Length - open - 2);
                     }
-                    var args = SplitArguments(argsText).Select(Value).ToList();
+                    var args = argsText.Length == 0 ? new List<object>() : SplitArguments(argsText).Select(Value).ToList();
                     if (op == "$orderby") orders.Add(new KeyValuePair<string, bool>(part.Key, (string)args[0] == "desc"));
                     else
                     {

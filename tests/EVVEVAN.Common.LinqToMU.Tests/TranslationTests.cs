@@ -56,6 +56,7 @@ namespace EVVEVAN.Common.LinqToMU.Tests
             var array = new[] { "c" };
             Assert.Equal("programcard?Slug=$in('a','b')", Url(_ctx.ProgramCards.Where(pc => list.Contains(pc.Slug))));
             Assert.Equal("programcard?Slug=$nin('c')", Url(_ctx.ProgramCards.Where(pc => !array.Contains(pc.Slug))));
+            Assert.Equal("programcard?Slug=$in()", Url(_ctx.ProgramCards.Where(pc => new List<string>().Contains(pc.Slug))));
             Assert.Equal("programcard?Title=$lt('%20')", Url(_ctx.ProgramCards.Where(pc => string.IsNullOrEmpty(pc.Title))));
             Assert.Equal("programcard?Title=$gte('%20')", Url(_ctx.ProgramCards.Where(pc => !string.IsNullOrEmpty(pc.Title))));
         }
