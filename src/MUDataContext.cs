@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using EVVEVAN.Common.LinqToMU.Helpers;
 using EVVEVAN.Common.LinqToMU.Models;
@@ -68,7 +69,7 @@ namespace EVVEVAN.Common.LinqToMU
 
             // Builds "schedule/2024-03-05@{sourceUri}" from the date alone, so the time of day is
             // ignored.
-            var requestUrl = string.Format("schedule/{0:yyyy}-{0:MM}-{0:dd}@{1}", date, sourceUri);
+            var requestUrl = string.Format(CultureInfo.InvariantCulture, "schedule/{0:yyyy}-{0:MM}-{0:dd}@{1}", date, sourceUri);
             if(scheduleType == ScheduleType.Merged)
             {
                 requestUrl += "?merge=true";
@@ -164,7 +165,7 @@ namespace EVVEVAN.Common.LinqToMU
             var timespan = to - from;
             // The start is sent in UTC with the span as a TimeSpan, so from 10:00 to 12:00 local
             // gives span=02:00:00.
-            var requestUrl = string.Format("programviews/mostviewed?from={0:yyyy}-{0:MM}-{0:dd} {0:HH}:{0:mm}:{0:ss}&span={1}&count={2}", from.ToUniversalTime(), timespan, count);
+            var requestUrl = string.Format(CultureInfo.InvariantCulture, "programviews/mostviewed?from={0:yyyy}-{0:MM}-{0:dd} {0:HH}:{0:mm}:{0:ss}&span={1}&count={2}", from.ToUniversalTime(), timespan, count);
             var result = _client.Get<ProgramView>(requestUrl, true);
             DateHelpers.LocalizeDateTimesInObject(result);
             return result.Data;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Linq.Expressions;
 using EVVEVAN.Common.LinqToMU.Helpers;
@@ -539,9 +540,9 @@ namespace EVVEVAN.Common.LinqToMU
                     // converted. Any other time is converted to UTC first, so a midnight value
                     // stays in its original time zone.
                     if (dt.Hour == 0 && dt.Minute == 0 && dt.Second == 0)
-                        return "date(" + dt.ToString("yyyy-MM-dd") + ")";
+                        return "date(" + dt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ")";
                     else
-                        return "date(" + dt.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss") + ")";
+                        return "date(" + dt.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + ")";
                 }
                 else
                 {
