@@ -408,7 +408,8 @@ namespace EVVEVAN.Common.LinqToMU
         }
 
         /// <summary>
-        /// Returns the comparison that holds exactly when t does not, such as <= for >.
+        /// Returns the comparison that holds exactly when t does not, such as LessThanOrEqual for
+        /// GreaterThan.
         /// </summary>
         private static ExpressionType NegateExpressionType(ExpressionType t)
         {
