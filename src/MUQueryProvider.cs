@@ -66,21 +66,21 @@ namespace EVVEVAN.Common.LinqToMU
 			var splitResult = splitter.Split(expression);
 
 			expression = splitResult.Expression;
-			var defaultElementType = TypeHelpers.GetElementType(expression.Type);
+			var elementType = TypeHelpers.GetElementType(expression.Type);
 			var url = _getUrl(expression);
 
 			// FetchItems is generic over a type known only at run time, so it is invoked through
 			// reflection.
-			var doFetchItemsMethod = typeof(MUQueryProvider).GetMethod("FetchItems", BindingFlags.NonPublic | BindingFlags.Instance)
-									.MakeGenericMethod(defaultElementType);
+			var fetchItemsMethod = typeof(MUQueryProvider).GetMethod("FetchItems", BindingFlags.NonPublic | BindingFlags.Instance)
+									.MakeGenericMethod(elementType);
 
 			try
 			{
-				var defaultValue = doFetchItemsMethod.Invoke(this, new object[] { url });
+				var items = fetchItemsMethod.Invoke(this, new object[] { url });
 
 				// The local delegates run in order, each taking the previous result, starting from
 				// the fetched items.
-				return splitResult.Delegates.Aggregate(defaultValue, (current, method) => method.DynamicInvoke(current));
+				return splitResult.Delegates.Aggregate(items, (current, method) => method.DynamicInvoke(current));
 			}
 			catch (TargetInvocationException ex)
 			{
@@ -94,11 +94,11 @@ namespace EVVEVAN.Common.LinqToMU
 		{
 			var resultType = TypeHelpers.GetElementType(expression.Type);
 
-			var mux = new MUQueryTranslator();
-			var query = mux.Translate(expression);
+			var translator = new MUQueryTranslator();
+			var query = translator.Translate(expression);
 			var url = (string.IsNullOrEmpty(_path) ? resultType.Name.ToLower() : _path) + "?" + query;
 
-            if (mux.IsSearch && EnableSearchMutation)
+            if (translator.IsSearch && EnableSearchMutation)
 			{
 				url = "search/" + url;
 			}
