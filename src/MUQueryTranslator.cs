@@ -108,7 +108,7 @@ namespace EVVEVAN.Common.LinqToMU
                 {
                     if (node.Arguments.Count > 2 || (node.Object != null && node.Arguments.Count > 1))
                     {
-                        throw new NotSupportedException(string.Format("LinqToMU does not support IEqualityComparer in Contains method"));
+                        throw new NotSupportedException("LinqToMU does not support IEqualityComparer in Contains method");
                     }
 
                     object[] values;
@@ -186,9 +186,9 @@ namespace EVVEVAN.Common.LinqToMU
                 // Each Not flips the flag for its own operand only and is flipped back afterwards,
                 // so a double negation cancels out and sibling expressions are not affected.
                 _invert_because_of_not_operator = !_invert_because_of_not_operator;
-                var x = base.VisitUnary(node);
+                var result = base.VisitUnary(node);
                 _invert_because_of_not_operator = !_invert_because_of_not_operator;
-                return x;
+                return result;
             }
             return base.VisitUnary(node);
         }
@@ -323,13 +323,13 @@ namespace EVVEVAN.Common.LinqToMU
             // A second bound of the same kind on the same property is merged, not duplicated. With
             // "A > 3 && A > 5" the stored value becomes 5, because "5 > 3" is true. With "A > 5 &&
             // A > 3" it stays 5.
-            var existing_reverse = _list.FirstOrDefault(x => x.Operator == op && x.Property == name);
-            if (existing_reverse != null)
+            var existing = _list.FirstOrDefault(x => x.Operator == op && x.Property == name);
+            if (existing != null)
             {
-                var LtdE = Expression.Lambda(Expression.MakeBinary(nodeType, Expression.Constant(val), Expression.Constant(existing_reverse.Arguments[0])));
-                if ((bool)LtdE.Compile().DynamicInvoke())
+                var comparison = Expression.Lambda(Expression.MakeBinary(nodeType, Expression.Constant(val), Expression.Constant(existing.Arguments[0])));
+                if ((bool)comparison.Compile().DynamicInvoke())
                 {
-                    existing_reverse.Arguments[0] = val;
+                    existing.Arguments[0] = val;
                 }
             }
             else
