@@ -47,8 +47,8 @@ namespace EVVEVAN.Common.LinqToMU.Visitors
                 {
                     // _Field takes the segment name from its second argument, which is evaluated
                     // at translation time.
-                    var y = (String)Expression.Lambda(node.Arguments[1]).Compile().DynamicInvoke();
-                    _names.Insert(0, y);
+                    var segment = (String)Expression.Lambda(node.Arguments[1]).Compile().DynamicInvoke();
+                    _names.Insert(0, segment);
                 }
                 else
                 {

@@ -18,7 +18,7 @@ namespace EVVEVAN.Common.LinqToMU.Visitors
         private Stack<List<ParameterExpression>> _parameterStack;
         private Dictionary<ParameterExpression, ParameterExpression> _parameters;
 
-        private static readonly MethodInfo GenricFieldMethod =
+        private static readonly MethodInfo GenericFieldMethod =
             typeof (MUBaseModelQueryExtensions).GetMethod("_Field").GetGenericMethodDefinition();
 
         /// <summary>
@@ -30,8 +30,7 @@ namespace EVVEVAN.Common.LinqToMU.Visitors
             _typeMap = new Dictionary<Type, TypeMapItem>();
             _parameterStack = new Stack<List<ParameterExpression>>();
             _parameters = new Dictionary<ParameterExpression, ParameterExpression>();
-            var processed = Visit(expression);
-            return processed;
+            return Visit(expression);
         }
 
         protected override Expression VisitMethodCall(MethodCallExpression node)
@@ -61,10 +60,10 @@ namespace EVVEVAN.Common.LinqToMU.Visitors
             // rebuilt call matches the new parameter types.
             if (method.IsGenericMethod && method.ReturnType.IsGenericType)
             {
-                var genricTypes = node.Method.GetGenericArguments();
+                var genericTypes = node.Method.GetGenericArguments();
                 var baseMethod = node.Method.GetGenericMethodDefinition();
-                genricTypes = genricTypes.Select(t => _typeMap.ContainsKey(t) ? _typeMap[t].Type : t).ToArray();
-                method = baseMethod.MakeGenericMethod(genricTypes);
+                genericTypes = genericTypes.Select(t => _typeMap.ContainsKey(t) ? _typeMap[t].Type : t).ToArray();
+                method = baseMethod.MakeGenericMethod(genericTypes);
             }
 
             return node.Object == null
@@ -81,7 +80,7 @@ namespace EVVEVAN.Common.LinqToMU.Visitors
                 if (node.Expression.Type.GetProperties().First().Name == node.Member.Name)
                     return _parameterStack.Peek().First(x => x.Type == _typeMap[node.Expression.Type].Type);
 
-                var method = GenricFieldMethod.MakeGenericMethod(node.Type);
+                var method = GenericFieldMethod.MakeGenericMethod(node.Type);
                 // Stack.First() is the most recently pushed lambda, the same scope as Peek().
                 return Expression.Call(method, _parameterStack.First().First(x => x.Type == _typeMap[node.Expression.Type].Type), Expression.Constant(_typeMap[node.Expression.Type].Property));
             }
