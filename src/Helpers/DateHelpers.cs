@@ -20,19 +20,19 @@ namespace EVVEVAN.Common.LinqToMU.Helpers {
             // Strings are IEnumerable of char, so they are excluded here or they would be walked
             // character by character.
             if (typeof(IEnumerable).IsAssignableFrom(t) && t != typeof(string) ) {
-                IEnumerator enumer = ((IEnumerable)o).GetEnumerator();
-                while (enumer.MoveNext()) {
-                    if (enumer.Current != null) {
-                        LocalizeDateTimesInObject(enumer.Current);
+                IEnumerator enumerator = ((IEnumerable)o).GetEnumerator();
+                while (enumerator.MoveNext()) {
+                    if (enumerator.Current != null) {
+                        LocalizeDateTimesInObject(enumerator.Current);
                     }
                 }
             } else {
                 // Only class-typed properties and plain DateTime are visited; nullable DateTime
                 // and other structs are skipped.
-                IEnumerable<PropertyInfo> PInfos = t.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                IEnumerable<PropertyInfo> properties = t.GetProperties(BindingFlags.Public | BindingFlags.Instance)
                     .Where(p => (p.PropertyType.IsClass && p.PropertyType != typeof(string)) || p.PropertyType == typeof(DateTime));
                 object val;
-                foreach (var item in PInfos) {
+                foreach (var item in properties) {
                     val = item.GetValue(o, null);
                     if (val != null) {
                         // A DateTime is a value copy, so it must be written back through the
